@@ -142,6 +142,12 @@ namespace EspressivoMaster.Model
             ManualList.Add("Piano");
             ManualListSelected = 0;
             ManualListSelected = 0;
+
+            FunctionList = new ObservableCollection<string>();
+            FunctionList.Add("Setup");
+            FunctionList.Add("Settings");
+            FunctionList.Add("Dynamic coupler");
+            FunctionList.Add("System");
             FunctionListSelected = 0;
 
             HwList = new ObservableCollection<string>();

@@ -1,0 +1,8 @@
+namespace EspressivoMaster.Model.Resources
+{
+    public enum ELANGUAGES
+    {
+        E_GERMAN,
+        E_ENGLISH
+    }
+}
