@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EspressivoMaster
+{
+    public partial class App : Application
+    {
+    }
+}
