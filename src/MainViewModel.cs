@@ -499,8 +499,9 @@ namespace EspressivoMaster.Model
 
         /// <summary>
         /// Races the connect task against the timeout, and whichever finishes first sets the flags.
-        /// On a timeout the connect task is not cancelled and keeps running. Being async void, this
-        /// returns to the caller at the first await.
+        /// A finished task counts as connected only when the client reports a connection, so a
+        /// refused one leaves IsConnected false. On a timeout the connect task is not cancelled
+        /// and keeps running. Being async void, this returns to the caller at the first await.
         /// </summary>
         private async void TryToConnect(int timeout)
         {
@@ -508,7 +509,7 @@ namespace EspressivoMaster.Model
 
             if (await Task.WhenAny(_task, Task.Delay(timeout)) == _task)
             {
-                IsConnected = true;
+                IsConnected = TelnetConnection != null && TelnetConnection.IsConnected;
                 IsConnecting = false;
                 return;
             }
