@@ -950,6 +950,8 @@ namespace EspressivoMaster.Model
         public bool DeleteAllAndReset { get; set; }
         public void ExeCmdWizardManualResetAll(object parameter)
         {
+            DeleteAllAndReset = true;
+            CloseWindowByName("Espressivo Wizard");
         }
 
         /// <summary>
@@ -966,6 +968,7 @@ namespace EspressivoMaster.Model
 
         public void ExeCmdWizardCalibSave(object parameter)
         {
+            SaveConfig();
         }
 
         public void ExeCmdLanguage(object parameter)
@@ -1296,6 +1299,7 @@ namespace EspressivoMaster.Model
 
         public void ExeCmdCalibStop(object parameter)
         {
+            if (IsModeCalib) StopCalibration();
         }
 
         public void ExeCmdTripShorter(object parameter)
