@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Input;
 using EspressivoMaster.Model;
 using EspressivoMaster.Model.Resources;
 using Xunit;
@@ -115,7 +117,7 @@ namespace EspressivoMaster.Tests
             using (var wire = new Wire())
             {
                 wire.ViewModel.ManualListSelected = 1;
-                var cmd = (System.Windows.Input.ICommand)typeof(MainViewModel).GetProperty(command).GetValue(wire.ViewModel);
+                var cmd = (ICommand)typeof(MainViewModel).GetProperty(command).GetValue(wire.ViewModel);
                 cmd.Execute(null);
                 wire.Expect(expected);
             }
@@ -144,7 +146,8 @@ namespace EspressivoMaster.Tests
                 string sent = Encoding.ASCII.GetString(wire.Read("sdDD.MM.YY\nszHH:MM\n".Length));
                 DateTime after = DateTime.Now;
 
-                Assert.Contains(sent, new[] { before.ToString("'sd'dd.MM.yy'\nsz'HH:mm'\n'"), after.ToString("'sd'dd.MM.yy'\nsz'HH:mm'\n'") });
+                string format = "'sd'dd.MM.yy'\nsz'HH:mm'\n'";
+                Assert.Contains(sent, new[] { before.ToString(format, CultureInfo.InvariantCulture), after.ToString(format, CultureInfo.InvariantCulture) });
             }
         }
 
