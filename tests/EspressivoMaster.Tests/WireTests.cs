@@ -213,16 +213,17 @@ namespace EspressivoMaster.Tests
             }
         }
 
-        [Theory]
-        [InlineData(5.0, "gd\r\n")]
-        [InlineData(4.9, "gd\n")]
-        public void Firmware_From5_EndsCommandsWithCrLf(double firmware, string expected)
+        /// <summary>
+        /// Below 5.0 commands end in "\n" alone, as every other test here sends them.
+        /// </summary>
+        [Fact]
+        public void Firmware_From5_EndsCommandsWithCrLf()
         {
             using (var wire = new Wire())
             {
-                wire.ViewModel.Firmware = firmware;
+                wire.ViewModel.Firmware = 5.0;
                 wire.ViewModel.CmdSystemReadMasterDate.Execute(null);
-                wire.Expect(expected);
+                wire.Expect("gd\r\n");
             }
         }
     }
