@@ -435,13 +435,14 @@ namespace EspressivoMaster.Model
         }
 
         /// <summary>
-        /// The outer loop restarts reading after any exception, so a failed read or parse never
-        /// ends the session. Only cancellation through Disconnect ends it. The connection is
+        /// The outer loop restarts reading after any exception while the client still reports a
+        /// connection, so a failed parse never ends the session. Cancellation through Disconnect
+        /// ends it, and so does a dropped link, which also clears IsConnected. The connection is
         /// disposed here and nowhere else.
         /// </summary>
         private async void TaskRead()
         {
-            while (!(CTS.IsCancellationRequested))
+            while (!(CTS.IsCancellationRequested) && TelnetConnection.IsConnected)
             {
                 try
                 {
@@ -460,6 +461,7 @@ namespace EspressivoMaster.Model
                 }
             }
 
+            IsConnected = false;
             TelnetConnection.Dispose();
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for PrimS.Telnet.Client of the NuGet package "Telnet", which the registry here does
 // not serve: a plain TCP telnet client with only the members the program calls.
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -44,7 +45,8 @@ namespace PrimS.Telnet
 
         /// <summary>
         /// Waits about 100 ms, then returns the text that has arrived, or "" when nothing has.
-        /// Telnet option sequences (255 and the two bytes after it) are left out.
+        /// Telnet option sequences (255 and the two bytes after it) are left out. Throws once the
+        /// far end has closed the link, which from then on no longer counts as connected.
         /// </summary>
         public async Task<string> ReadAsync()
         {
@@ -55,6 +57,12 @@ namespace PrimS.Telnet
             catch (OperationCanceledException)
             {
                 return "";
+            }
+
+            if (_tcpClient.Client.Poll(0, SelectMode.SelectRead) && _tcpClient.Available == 0)
+            {
+                _tcpClient.Close();
+                throw new IOException("The far end has closed the connection.");
             }
 
             var text = new StringBuilder();

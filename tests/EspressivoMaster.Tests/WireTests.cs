@@ -68,6 +68,14 @@ namespace EspressivoMaster.Tests
             Assert.Equal(expected, Encoding.ASCII.GetString(Read(expected.Length)));
         }
 
+        /// <summary>
+        /// Closes the device's end of the link, as a unit that restarts or loses power does.
+        /// </summary>
+        public void Drop()
+        {
+            _device.Dispose();
+        }
+
         public void Dispose()
         {
             ViewModel.Disconnect(true);
@@ -79,12 +87,16 @@ namespace EspressivoMaster.Tests
     public class WireTests
     {
         [Fact]
-        public void Connect_SendsTelnetOptions_AndARefusedConnectionStaysDisconnected()
+        public void Connect_SendsTelnetOptions_EndsWhenTheLinkDrops_AndARefusedConnectionStaysDisconnected()
         {
             using (var wire = new Wire())
             {
                 Assert.True(wire.ViewModel.IsConnected);
                 Assert.Equal(new byte[] { 255, 251, 31, 255, 251, 32, 255, 251, 24, 255, 251, 39, 255, 253, 1, 255, 251, 3, 255, 253, 3 }, wire.OptionBytes);
+
+                wire.Drop();
+                Wire.WaitFor(() => !wire.ViewModel.IsConnected);
+                Assert.False(wire.ViewModel.IsConnected);
             }
 
             MainViewModel refused = Wire.Connect();
