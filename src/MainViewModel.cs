@@ -1511,7 +1511,7 @@ namespace EspressivoMaster.Model
         /// </summary>
         public void Disconnect(bool IsForcedReset)
         {
-            if (TelnetConnection.IsConnected)
+            if (TelnetConnection != null && TelnetConnection.IsConnected)
             {
                 if (IsForcedReset == false)
                 {

@@ -103,6 +103,7 @@ namespace EspressivoMaster.Tests
             Wire.WaitFor(() => !refused.IsConnecting);
             Assert.False(refused.IsConnecting);
             Assert.False(refused.IsConnected);
+            refused.Disconnect(false);
         }
 
         [Theory]
