@@ -1124,11 +1124,10 @@ namespace EspressivoMaster.Model
 
         /// <summary>
         /// _isSdHandleFinished is cleared before sending, so a "file closed" left over from an
-        /// earlier save cannot count for this one. The wait is capped at 3 s. Being async void,
-        /// callers never wait for it: the wizard closes and a following reset starts right after
-        /// the commands are sent.
+        /// earlier save cannot count for this one. The wait is capped at 3 s. Only the new-manual
+        /// wizard awaits it, so its reset waits for the save; other callers go on at once.
         /// </summary>
-        private async void SaveConfig()
+        private async Task SaveConfig()
         {
             _isSdHandleFinished = false;
             TelnetSend("fw" + (ManualListSelected + 1));
@@ -1180,7 +1179,7 @@ namespace EspressivoMaster.Model
         /// config is saved, the device is reset and reconnected, and only then is the calibration
         /// wizard opened for the same manual.
         /// </summary>
-        public void ExeCmdSetupManualNew(object parameter)
+        public async void ExeCmdSetupManualNew(object parameter)
         {
             IsWizardVisible = EWIZARD.E_NEW_MAN_SELECTPAGE;
             IsTelnetOutputVisible = false;
@@ -1207,7 +1206,7 @@ namespace EspressivoMaster.Model
             }
             if (OpenCalibrationWizard)
             {
-                SaveConfig();
+                await SaveConfig();
                 ExeCmdReset(null);
                 System.Threading.Thread.Sleep(1000);
                 // The calibration wizard is opened only if the reconnect has already set
