@@ -24,7 +24,7 @@ namespace EspressivoMaster.Model
         #region Public / Private variables
 
         private bool _isConnected;
-        private bool _isSdHandleFinished;
+        private volatile bool _isSdHandleFinished;
         private bool _isTripFineMode;
         private bool _isModeSetup;
         private bool _isModeCalib;
