@@ -1481,9 +1481,15 @@ namespace EspressivoMaster.Model
             System.Threading.Thread.Sleep(100);
         }
 
+        /// <summary>
+        /// Called from the UI, the read loop and the delayed sends, so the append is locked.
+        /// </summary>
         private void TelnetAdd(string text)
         {
-            TelnetPrompt += text + "\n";
+            lock (_telnetListLock)
+            {
+                TelnetPrompt += text + "\n";
+            }
         }
 
         /// <summary>
@@ -1617,6 +1623,7 @@ namespace EspressivoMaster.Model
         public IpData IpDataList { get; set; }
 
         private string _telnetList;
+        private readonly object _telnetListLock = new object();
 
         public string CountdownText { get; set; }
         public int CountdownMaxValue { get; set; }
