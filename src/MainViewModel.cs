@@ -141,7 +141,6 @@ namespace EspressivoMaster.Model
             ManualList.Add("Pedal 2");
             ManualList.Add("Piano");
             ManualListSelected = 0;
-            ManualListSelected = 0;
 
             FunctionList = new ObservableCollection<string>();
             FunctionList.Add("Setup");
@@ -153,7 +152,6 @@ namespace EspressivoMaster.Model
             HwList = new ObservableCollection<string>();
             HwList.Add("1.3.0.0");
             HwList.Add("2.0.0.0");
-            HwListSelected = 0;
             HwListSelected = 1;
 
             IpDataList = new IpData();
@@ -587,8 +585,6 @@ namespace EspressivoMaster.Model
             try
             {
                 Button button = (Button)parameter;
-                double initialSize = MainWindow.FontSize;
-
                 MainWindow.FontSize += int.Parse(button.Tag.ToString());
             }
             catch(Exception)
@@ -1414,8 +1410,6 @@ namespace EspressivoMaster.Model
 
             set
             {
-                int _ = 0;
-
                 if (int.TryParse(value, out _))
                 {
                     _debTxt = value;
@@ -1449,8 +1443,6 @@ namespace EspressivoMaster.Model
 
             set
             {
-                int _ = 0;
-
                 if (int.TryParse(value, out _))
                 {
                     _shiftSpreadTxt = value;
