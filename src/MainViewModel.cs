@@ -155,7 +155,7 @@ namespace EspressivoMaster.Model
             HwListSelected = 1;
 
             IpDataList = new IpData();
-            _telnetList = "";
+            _telnetPrompt = "";
             Coupler = new SampleCollection<string>();
         }
 
@@ -1478,7 +1478,7 @@ namespace EspressivoMaster.Model
         /// </summary>
         private void TelnetAdd(string text)
         {
-            lock (_telnetListLock)
+            lock (_telnetPromptLock)
             {
                 TelnetPrompt += text + "\n";
             }
@@ -1603,10 +1603,10 @@ namespace EspressivoMaster.Model
 
         public string TelnetPrompt
         {
-            get => _telnetList;
+            get => _telnetPrompt;
             set
             {
-                _telnetList = value;
+                _telnetPrompt = value;
                 OnPropertyChanged("TelnetPrompt");
             }
         }
@@ -1614,8 +1614,8 @@ namespace EspressivoMaster.Model
 
         public IpData IpDataList { get; set; }
 
-        private string _telnetList;
-        private readonly object _telnetListLock = new object();
+        private string _telnetPrompt;
+        private readonly object _telnetPromptLock = new object();
 
         public string CountdownText { get; set; }
         public int CountdownMaxValue { get; set; }
