@@ -186,7 +186,7 @@ namespace EspressivoMaster.Model
             
             CmdSystemWriteFlashConfig = new Commands(ExeCmdSystemWriteFlashConfig, CanExeCmdSystemWriteFlashConfig);
             CmdSystemWriteFlashDelete = new Commands(ExeCmdSystemWriteFlashDelete, CanExeCmdSystemWriteFlashDelete);
-            CmdSystemClearFlashConfigAll = new Commands(ExeCmdSystemClearFlashConfigAll, CanExeCmdSystemWriteFlashConfigAll);
+            CmdSystemClearFlashConfigAll = new Commands(ExeCmdSystemClearFlashConfigAll, CanExeCmdSystemClearFlashConfigAll);
             CmdSystemWriteMasterDate = new Commands(ExeCmdSystemWriteMasterDate, CanExeCmdSystemWriteMasterDate);
             CmdSystemWriteMidiNote = new Commands(ExeCmdSystemWriteMidiNote, CanExeCmdSystemWriteMidiNote);
             CmdSystemWriteHwMaster = new Commands(ExeCmdSystemWriteHwMaster, CanExeCmdSystemWriteHwMaster);
@@ -766,7 +766,7 @@ namespace EspressivoMaster.Model
         {
             return IsConnected;
         }
-        public bool CanExeCmdSystemWriteFlashConfigAll(object parameter)
+        public bool CanExeCmdSystemClearFlashConfigAll(object parameter)
         {
             return IsConnected;
         }
