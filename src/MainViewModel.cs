@@ -346,7 +346,7 @@ namespace EspressivoMaster.Model
         /// </summary>
         private void TelnetDataParser(PrimS.Telnet.Client client, string data)
         {
-            bool firmwarePromt = false;
+            bool firmwarePrompt = false;
 
             if (data.Contains("login:"))
             {
@@ -381,7 +381,7 @@ namespace EspressivoMaster.Model
                     IsRecentFirmware = false;
                 }
 
-                firmwarePromt = true;
+                firmwarePrompt = true;
             }
 
             if (data.Contains("file closed"))
@@ -425,7 +425,7 @@ namespace EspressivoMaster.Model
 
             // bOneTimeSend is never set back to true, so "gua" goes out after the first prompt of
             // this view model's lifetime and not again on later reconnects.
-            if(firmwarePromt && bOneTimeSend)
+            if(firmwarePrompt && bOneTimeSend)
             {
                 TelnetSend("gua");
                 bOneTimeSend = false;
